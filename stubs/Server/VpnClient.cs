@@ -49,7 +49,7 @@ namespace Stubs
         public VpnClient()
         {
             var activationCodeField = Add("ActivationCodeField", "Activation code", null, () => onboardingStep == 0);
-            Add(null, "Continue", null, () => onboardingStep == 0, () => onboardingStep = activationCodeField.Value == "" ? 0 : 1);
+            Add(null, "Continue", null, () => onboardingStep == 0, () => onboardingStep = string.IsNullOrEmpty(activationCodeField.Value) ? 0 : 1);
             Add("LaunchonStartup Default Button", "Yes", null, () => onboardingStep == 1, () => onboardingStep = 2);
             Add("HelpImprove Default Button", "No", null, () => onboardingStep == 2, () => onboardingStep = 3);
             Func<bool> mainScreen = () => onboardingStep == 3;
