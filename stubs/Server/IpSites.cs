@@ -1,8 +1,10 @@
 // Stand-in for the two IP-report websites that CheckIpAddress opens. It answers http on port 80
 // and https on port 443, with the certificate that stubs/run makes for both names, with a page
 // whose one element of class "ip-address" and id "ipv4" holds the caller's address as this end
-// of the connection sees it.
+// of the connection sees it. A change of route, when the VPN stand-in connects or disconnects,
+// ends the connections made before it, as a VPN does.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Security;
@@ -15,6 +17,8 @@ namespace Stubs
 {
     internal static class IpSites
     {
+        private static readonly List<TcpClient> connections = new List<TcpClient>();
+
         public static void Start(string certificateFile)
         {
             var certificate = new X509Certificate2(certificateFile, "");
@@ -31,9 +35,21 @@ namespace Stubs
                 while (true)
                 {
                     var connection = listener.AcceptTcpClient();
+                    lock (connections)
+                    {
+                        connections.Add(connection);
+                    }
                     new Thread(() => Answer(connection, certificate)) { IsBackground = true }.Start();
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        public static void EndConnections()
+        {
+            lock (connections)
+            {
+                connections.ForEach(connection => connection.Close());
+            }
         }
 
         private static void Answer(TcpClient connection, X509Certificate2 certificate)
@@ -63,6 +79,10 @@ namespace Stubs
                 {
                     // A browser may open a connection that it never uses.
                 }
+            }
+            lock (connections)
+            {
+                connections.Remove(connection);
             }
         }
     }

@@ -2,11 +2,14 @@
 // it. It answers the driver URL in the JSON wire protocol dialect that the Windows Application
 // Driver speaks, over a model of the client built from what ConnectionTests looks up: sign-in,
 // onboarding, the VPN button and its connection state, the menus, the diagnostics and the
-// protocol options. Each new session starts a fresh client at its sign-in screen.
+// protocol options. Each new session starts a fresh client at its sign-in screen. While it is
+// connected, this machine's traffic to 127.0.0.1, the IP sites' address, leaves from the VPN's
+// address, 127.0.0.2, so the sites see the address change.
 // Usage: mono Server.exe DRIVER_URL CERTIFICATE_PFX (the second for the IP sites' stand-in).
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -87,6 +90,7 @@ namespace Stubs
                 if (status == "Connecting" && DateTime.Now - connectingSince >= TimeSpan.FromSeconds(2))
                 {
                     status = "Connected";
+                    Route("127.0.0.2");
                     diagnostics.AppendLine(DateTime.Now.ToString("HH:mm:ss") + " Connected, protocol: " + ProtocolIds[protocol]);
                 }
                 return status;
@@ -122,8 +126,15 @@ namespace Stubs
             if (Status == "Connected")
             {
                 diagnostics.AppendLine(DateTime.Now.ToString("HH:mm:ss") + " Disconnected");
+                Route("127.0.0.1");
             }
             status = "Not Connected";
+        }
+
+        private static void Route(string source)
+        {
+            Process.Start(new ProcessStartInfo("ip", "route replace local 127.0.0.1 dev lo table local src " + source) { UseShellExecute = false }).WaitForExit();
+            IpSites.EndConnections();
         }
 
         /// <summary>
@@ -183,6 +194,7 @@ namespace Stubs
                 switch (path.Length == 1 ? "session" : path.Length == 2 ? "delete" : path.Last())
                 {
                     case "session":
+                        client.Disconnect();
                         client = new VpnClient();
                         sessionId = Guid.NewGuid().ToString();
                         value = new Dictionary<string, object> { { "platformName", "Windows" } };
