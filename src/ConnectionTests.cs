@@ -101,7 +101,7 @@ namespace XV_Exploratory_Tests_NetFramework
             return diagnosticText.Text;
         }
 
-        public static void CheckIpAddress()
+        public static string CheckIpAddress()
         {
             // Opens the first IP service and waits five seconds for its page to render before
             // reading the address.
@@ -116,6 +116,7 @@ namespace XV_Exploratory_Tests_NetFramework
             // Two services must report the same address, so a stale or half-loaded page shows up
             // as a mismatch.
             Assert.AreEqual(ipInUse, whatIsMyIpAddress.Text);
+            return ipInUse;
         }
         public static bool CustomMessageBoxWindowExists()
         {
@@ -179,10 +180,10 @@ namespace XV_Exploratory_Tests_NetFramework
             CloseBackgroundNotificationPopUp();
             // The IP check runs once while connected and again after disconnect, so both states
             // are compared.
-            CheckIpAddress();
+            string connectedIpAddress = CheckIpAddress();
             
             PerformanceMonitor.GetToNotConnectedVPNState(timeOutInSeconds: 10);
-            CheckIpAddress();
+            Assert.AreNotEqual(connectedIpAddress, CheckIpAddress());
         }
 
         public static void CloseBackgroundNotificationPopUp()
