@@ -358,9 +358,7 @@ namespace XV_Exploratory_Tests_NetFramework
         {
             Logger.Information(protocolName + " protocol: STARTED");
 
-            // Always switches to Automatic whatever protocolName is given; the name is used only
-            // in the log lines.
-            SwitchProtocol("Automatic (recommended)");   // change protocol to auto - can be slow
+            SwitchProtocol(protocolName);   // change protocol - can be slow
             // Rapid Fire connect and disconnect.
             var vpnButtonElement = desktopSession.FindElementByAccessibilityId("VpnButton");
             // Four back-to-back clicks with no waits, so the final state depends on how the app

@@ -83,6 +83,14 @@ namespace XV_Exploratory_Tests_NetFramework.Tests
         }
 
         [Fact]
+        public void RapidFireConnectDisconnectProtocolSwitchesToTheProtocolGiven()
+        {
+            ConnectionTests.RapidFireConnectDisconnectProtocol("OpenVPN - TCP");
+            PerformanceMonitor.GetToConnectedVPNState(10);
+            ConnectionTests.CheckProtocolIsUsed("OpenVpnTcp");
+        }
+
+        [Fact]
         public void PerformanceMonitorTimesOutAndCancelsAConnectionInProgress()
         {
             Assert.Throws<TimeoutException>(() => PerformanceMonitor.GetToConnectedVPNState(1));
