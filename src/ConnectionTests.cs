@@ -211,7 +211,7 @@ namespace XV_Exploratory_Tests_NetFramework
             // Get used protocol
             string protocolUsed = GetProtocolUsed();
             // Compared used protocol to the expected protocol
-            Assert.AreEqual(protocolUsed, expectedProtocol);
+            Assert.AreEqual(expectedProtocol, protocolUsed);
         }
 
         public static void QuickProtocolTests(string protocolName)
