@@ -82,9 +82,8 @@ namespace XV_Exploratory_Tests_NetFramework
             string diagnosticsString = GetDiagnosticsLog();
             // Right-to-left finds the last "protocol:" entry, so the newest connection decides.
             // With no match Value is empty and the later comparison fails.
-            Match regexString = Regex.Match(diagnosticsString, @"(?<=\b, protocol:\s)(\w+)", RegexOptions.RightToLeft);
-            string protocolUsed = regexString.Value;
-            return protocolUsed;
+            Match protocolMatch = Regex.Match(diagnosticsString, @"(?<=\b, protocol:\s)(\w+)", RegexOptions.RightToLeft);
+            return protocolMatch.Value;
         }
 
         public static string GetDiagnosticsLog()
@@ -124,8 +123,7 @@ namespace XV_Exploratory_Tests_NetFramework
             ReadOnlyCollection<WindowsElement> customMsgBoxWindow = desktopSession.FindElementsByAccessibilityId("CustomMessageBoxWindow");
             // FindElements returns an empty collection rather than throwing, so this check is safe
             // when no pop-up is shown.
-            bool popUpExists = customMsgBoxWindow.Any();
-            return popUpExists;
+            return customMsgBoxWindow.Any();
         }
 
         public static void SwitchProtocol(string protocolName)
