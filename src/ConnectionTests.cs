@@ -142,8 +142,8 @@ namespace XV_Exploratory_Tests_NetFramework
             if (CustomMessageBoxWindowExists()) // Window exists requires connected state
             {
                 var popupWindow = desktopSession.FindElementByAccessibilityId("CustomMessageBoxWindow");
-                var okButtonElement2 = popupWindow.FindElementByAccessibilityId("OkButton");
-                okButtonElement2.Click();
+                var popupOkButtonElement = popupWindow.FindElementByAccessibilityId("OkButton");
+                popupOkButtonElement.Click();
             }
             // Handling If a confirmation window appears.
             var okButtonElement = desktopSession.FindElementByName("OK"); 
@@ -191,8 +191,8 @@ namespace XV_Exploratory_Tests_NetFramework
                 var popupWindow = desktopSession.FindElementByAccessibilityId("CustomMessageBoxWindow");
                 // The OK button is looked up by accessibility id here, unlike the OkButton id used
                 // in SwitchProtocol.
-                var okButtonElement2 = popupWindow.FindElementByAccessibilityId("OK");
-                okButtonElement2.Click();
+                var popupOkButtonElement = popupWindow.FindElementByAccessibilityId("OK");
+                popupOkButtonElement.Click();
             }
         }
 
@@ -200,8 +200,8 @@ namespace XV_Exploratory_Tests_NetFramework
         {
             // Select OK if a Change Settings PopUp is present
             var popupWindow = desktopSession.FindElementByName("Change Settings");
-            var okButtonElement2 = popupWindow.FindElementByAccessibilityId("OK");
-            okButtonElement2.Click();
+            var popupOkButtonElement = popupWindow.FindElementByAccessibilityId("OK");
+            popupOkButtonElement.Click();
         }
 
         public static void CheckProtocolIsUsed(string expectedProtocol)
